@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace TalleTro.ScannerApp
+{
+    public class CategoryData
+    {
+        [JsonPropertyName("categories")]
+        public List<string> Categories { get; set; }
+    }
+}
