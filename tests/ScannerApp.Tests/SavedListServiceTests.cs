@@ -1,3 +1,6 @@
+using System.Reflection;
+using Microsoft.Data.Sqlite;
+using TalleTro.ScannerApp.Data;
 using TalleTro.ScannerApp.Models;
 using TalleTro.ScannerApp.Services;
 using static ScannerApp.Tests.TestSetup;
@@ -42,5 +45,21 @@ public class SavedListServiceTests
         SessionService.Instance.ClearSession();
 
         await Assert.ThrowsAsync<Exception>(() => _service.SaveListAsync(Unique("Lista"), Items(("111", 1))));
+    }
+
+    [Fact]
+    public async Task ListsSurviveANewStartOfTheProgram()
+    {
+        SignIn(agencyId: 3);
+        var saved = await _service.SaveListAsync(Unique("Inventario"), Items(("444", 3)));
+        await _service.DeleteListAsync((await _service.SaveListAsync(Unique("Borrador"), Items(("555", 1)))).Id);
+
+        // A new start runs the local store's compatibility check again, and reads the file anew
+        typeof(LocalDbContext).GetField("_migrationChecked", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        using (new LocalDbContext()) { }
+        await Task.Delay(500);
+        SqliteConnection.ClearAllPools();
+
+        Assert.Equal(3, Assert.Single((await _service.GetListByIdAsync(saved.Id))!.Items).Quantity);
     }
 }

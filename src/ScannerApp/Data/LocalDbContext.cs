@@ -147,6 +147,7 @@ namespace TalleTro.ScannerApp.Data
             // Navigation properties are not mapped in the local store
             modelBuilder.Entity<SavedList>().Ignore(l => l.Agency);
             modelBuilder.Entity<SavedList>().Ignore(l => l.CreatedBy);
+            modelBuilder.Ignore<Agency>().Ignore<User>().Ignore<CategoryRestriction>();
 
             // Ensure required columns are not null
             modelBuilder.Entity<SavedList>().Property(l => l.AgencyId).IsRequired();

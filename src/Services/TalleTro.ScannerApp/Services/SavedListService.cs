@@ -116,7 +116,7 @@ namespace TalleTro.ScannerApp.Services
         {
             using var db = new LocalDbContext();
 
-            var list = await db.SavedLists.FindAsync(listId);
+            var list = await db.SavedLists.Include(l => l.Items).FirstOrDefaultAsync(l => l.Id == listId);
 
             if (list == null)
             {
