@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using TalleTro.ScannerApp.Data;
 using TalleTro.ScannerApp.Models;
 using TalleTro.ScannerApp.Services;
@@ -28,6 +29,26 @@ public class AuthenticationServiceTests
         Assert.True(success);
         Assert.Equal(("María Pérez", UserRole.AgencyAdmin, true, agency.Code), (user?.FullName, user?.Role, user?.IsActive, user?.Agency?.Code));
         Assert.NotEqual("secreta", new AppDbContext().Users.Single(u => u.Username == username).PasswordHash);
+    }
+
+    [Fact]
+    public async Task TheReadmesFirstSuperAdminSignsIn()
+    {
+        var username = Unique("admin");
+        using (var context = new AppDbContext())
+        {
+            context.Database.ExecuteSqlRaw("CREATE EXTENSION IF NOT EXISTS pgcrypto");
+            context.Database.ExecuteSql($"""
+                INSERT INTO "Users" ("Username", "PasswordHash", "FullName", "Role", "IsActive", "CreatedAt")
+                VALUES ({username}, crypt('cambia-esta-clave', gen_salt('bf')), 'Super administrador', 0, true, now());
+                """);
+        }
+
+        var (success, _, user) = await _service.LoginAsync(username, "cambia-esta-clave");
+        SessionService.Instance.SetCurrentUser(user!);
+
+        Assert.True(success);
+        Assert.True(SessionService.Instance.IsSuperAdmin);
     }
 
     [Fact]

@@ -116,9 +116,9 @@ namespace TalleTro.ScannerApp.Windows
             try
             {
                 var result = await _agencyService.CreateAgencyAsync(code, name);
-                if (result.success)
+                if (result.Success)
                 {
-                    MessageBox.Show(result.message, "Éxito", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(result.Message, "Éxito", MessageBoxButton.OK, MessageBoxImage.Information);
                     AgencyCodeTextBox.Clear();
                     AgencyNameTextBox.Clear();
                     await LoadAgencies();
@@ -126,7 +126,7 @@ namespace TalleTro.ScannerApp.Windows
                 }
                 else
                 {
-                    MessageBox.Show(result.message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(result.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception ex)
