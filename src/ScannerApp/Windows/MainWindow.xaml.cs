@@ -90,9 +90,9 @@ namespace TalleTro.ScannerApp.Windows
         {
             if (product == null) return;
 
-            if (product.IsFallback)
+            if (product.IsFallback && await _repository.GetProductByBarcodeAsync(product.Barcode) == null)
             {
-                // Producto desconocido: completarlo y guardarlo
+                // Producto desconocido, sin guardar en ninguna base: completarlo y guardarlo
                 SoundService.PlayError();
                 product = await EditAndSaveProductAsync(product);
                 if (product == null) return;
