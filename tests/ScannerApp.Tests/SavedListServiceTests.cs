@@ -54,12 +54,35 @@ public class SavedListServiceTests
         var saved = await _service.SaveListAsync(Unique("Inventario"), Items(("444", 3)));
         await _service.DeleteListAsync((await _service.SaveListAsync(Unique("Borrador"), Items(("555", 1)))).Id);
 
-        // A new start runs the local store's compatibility check again, and reads the file anew
-        typeof(LocalDbContext).GetField("_migrationChecked", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        NewStart();
         using (new LocalDbContext()) { }
-        await Task.Delay(500);
         SqliteConnection.ClearAllPools();
 
         Assert.Equal(3, Assert.Single((await _service.GetListByIdAsync(saved.Id))!.Items).Quantity);
+    }
+
+    [Fact]
+    public async Task AStoreWithForeignKeyFaultsIsRecreatedBeforeItsFirstUse()
+    {
+        SignIn(agencyId: 4);
+        using (var db = new LocalDbContext())
+        {
+            db.SavedListItems.Add(new SavedListItem { SavedListId = -1, Barcode = "666" });
+            db.SaveChanges();
+        }
+
+        NewStart();
+        var saved = await _service.SaveListAsync(Unique("Nueva"), Items(("777", 2)));
+        SqliteConnection.ClearAllPools();
+
+        Assert.Equal(2, Assert.Single((await _service.GetListByIdAsync(saved.Id))!.Items).Quantity);
+        Assert.False(new LocalDbContext().SavedListItems.Any(i => i.SavedListId == -1));
+    }
+
+    // A new start runs the local store's compatibility check again, and reads the file anew
+    private static void NewStart()
+    {
+        typeof(LocalDbContext).GetField("_migrationChecked", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        SqliteConnection.ClearAllPools();
     }
 }

@@ -15,7 +15,7 @@ namespace TalleTro.ScannerApp.Data
             if (!_migrationChecked)
             {
                 _migrationChecked = true;
-                _ = EnsureDatabaseCompatibilityAsync();
+                Task.Run(EnsureDatabaseCompatibilityAsync).GetAwaiter().GetResult();
             }
         }
 
@@ -24,7 +24,7 @@ namespace TalleTro.ScannerApp.Data
             if (!_migrationChecked)
             {
                 _migrationChecked = true;
-                _ = EnsureDatabaseCompatibilityAsync();
+                Task.Run(EnsureDatabaseCompatibilityAsync).GetAwaiter().GetResult();
             }
         }
 
@@ -50,6 +50,8 @@ namespace TalleTro.ScannerApp.Data
                 if (reader.HasRows)
                 {
                     Services.LoggerService.Log("Detected foreign key issues in saved_lists.db. Recreating database...");
+                    await reader.CloseAsync();
+                    await connection.CloseAsync();
                     await RecreateDatabaseAsync();
                     return;
                 }
@@ -83,8 +85,9 @@ namespace TalleTro.ScannerApp.Data
                     "saved_lists.db"
                 );
 
-                // Close any connections
+                // Close any connections, pooled ones too
                 await Database.CloseConnectionAsync();
+                SqliteConnection.ClearPool((SqliteConnection)Database.GetDbConnection());
                 
                 // Small delay to ensure connection is fully closed
                 await Task.Delay(100);
