@@ -33,20 +33,25 @@ public class AgencyCategoryServiceTests
     }
 
     [Fact]
-    public async Task DeleteIsRefusedWhileARestrictionOrAProductUsesIt()
+    public async Task RenameCarriesAndDeleteIsRefusedWhileARestrictionOrAProductUsesIt()
     {
         var agency = await AgencyServiceTests.CreateAgencyAsync();
         var restricted = await CreateCategoryAsync(agency.Id, "Licores");
         var used = await CreateCategoryAsync(agency.Id, "Lácteos");
+        var product = new ProductEntity { Barcode = NewCode(), Title = "Leche" };
         using (var context = new AppDbContext())
         {
             context.CategoryRestrictions.Add(new CategoryRestriction { AgencyId = agency.Id, Category = "Licores", MaxQuantity = 2 });
-            var product = new ProductEntity { Barcode = NewCode(), Title = "Leche" };
             context.Products.Add(product);
             context.SaveChanges();
             context.ProductAgencyCategories.Add(new ProductAgencyCategory { ProductId = product.Id, AgencyId = agency.Id, Category = "Lácteos" });
             context.SaveChanges();
         }
+
+        Assert.Equal((false, "Ya existe una categoría con ese nombre"), await _service.UpdateCategoryAsync(used.Id, "Licores"));
+        Assert.True((await _service.UpdateCategoryAsync(restricted.Id, "Vinos")).Success);
+        Assert.True((await _service.UpdateCategoryAsync(used.Id, "Quesos")).Success);
+        Assert.Equal("Quesos", await _service.GetProductCategoryForAgencyAsync(product.Id, agency.Id));
 
         Assert.Equal((false, "No se puede eliminar la categoría porque tiene restricciones asociadas"), await _service.DeleteCategoryAsync(restricted.Id));
         Assert.Equal((false, "No se puede eliminar la categoría porque hay productos asociados"), await _service.DeleteCategoryAsync(used.Id));

@@ -84,6 +84,28 @@ public class AgencyCategoryService
                 return (false, "Categoría no encontrada");
             }
 
+            // Check if another category of the agency already has that name
+            var exists = await context.AgencyCategories
+                .AnyAsync(c => c.AgencyId == category.AgencyId && c.Name == name && c.Id != categoryId);
+
+            if (exists)
+            {
+                return (false, "Ya existe una categoría con ese nombre");
+            }
+
+            // Restrictions and product assignments name the category: they follow the rename
+            foreach (var restriction in await context.CategoryRestrictions
+                .Where(r => r.AgencyId == category.AgencyId && r.Category == category.Name).ToListAsync())
+            {
+                restriction.Category = name;
+            }
+
+            foreach (var productCategory in await context.ProductAgencyCategories
+                .Where(p => p.AgencyId == category.AgencyId && p.Category == category.Name).ToListAsync())
+            {
+                productCategory.Category = name;
+            }
+
             category.Name = name;
             category.Description = description;
             category.UpdatedAt = System.DateTime.UtcNow;
