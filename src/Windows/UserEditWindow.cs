@@ -103,6 +103,7 @@ public partial class UserEditWindow : Window
                     _user.Id, 
                     fullName, 
                     string.IsNullOrWhiteSpace(email) ? null : email, 
+                    selectedRole,
                     isActive,
                     string.IsNullOrWhiteSpace(password) ? null : password);
 

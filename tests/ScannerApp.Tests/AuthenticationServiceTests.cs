@@ -63,19 +63,20 @@ public class AuthenticationServiceTests
     }
 
     [Fact]
-    public async Task UpdateChangesThePasswordOnlyWhenOneIsGiven()
+    public async Task UpdateChangesTheRoleAndThePasswordOnlyWhenOneIsGiven()
     {
         var (_, username) = await CreateUserAsync("primera");
         var id = (await _service.LoginAsync(username, "primera")).User!.Id;
 
-        Assert.True((await _service.UpdateUserAsync(id, "María P.", null, true, null)).Success);
-        Assert.Equal("María P.", (await _service.LoginAsync(username, "primera")).User?.FullName);
+        Assert.True((await _service.UpdateUserAsync(id, "María P.", null, UserRole.User, true, null)).Success);
+        var updated = (await _service.LoginAsync(username, "primera")).User;
+        Assert.Equal(("María P.", UserRole.User), (updated?.FullName, updated?.Role));
 
-        Assert.True((await _service.UpdateUserAsync(id, "María P.", null, true, "segunda")).Success);
+        Assert.True((await _service.UpdateUserAsync(id, "María P.", null, UserRole.User, true, "segunda")).Success);
         Assert.False((await _service.LoginAsync(username, "primera")).Success);
         Assert.True((await _service.LoginAsync(username, "segunda")).Success);
 
-        Assert.Equal((false, "Usuario no encontrado"), await _service.UpdateUserAsync(-1, "X", null, true, null));
+        Assert.Equal((false, "Usuario no encontrado"), await _service.UpdateUserAsync(-1, "X", null, UserRole.User, true, null));
     }
 
     [Fact]
@@ -91,7 +92,7 @@ public class AuthenticationServiceTests
         Assert.Equal((false, "La agencia del usuario está inactiva", null), await _service.LoginAsync(username, "secreta"));
 
         var id = new AppDbContext().Users.Single(u => u.Username == username).Id;
-        await _service.UpdateUserAsync(id, "María Pérez", null, false, null);
+        await _service.UpdateUserAsync(id, "María Pérez", null, UserRole.AgencyAdmin, false, null);
         Assert.Equal((false, "El usuario está inactivo", null), await _service.LoginAsync(username, "secreta"));
     }
 }

@@ -61,7 +61,7 @@ public class AuthenticationService
         }
     }
 
-    public async Task<(bool Success, string Message)> UpdateUserAsync(int userId, string fullName, string? email, bool isActive, string? newPassword)
+    public async Task<(bool Success, string Message)> UpdateUserAsync(int userId, string fullName, string? email, UserRole role, bool isActive, string? newPassword)
     {
         try
         {
@@ -75,6 +75,7 @@ public class AuthenticationService
 
             user.FullName = fullName;
             user.Email = email;
+            user.Role = role;
             user.IsActive = isActive;
 
             if (!string.IsNullOrWhiteSpace(newPassword))
