@@ -16,15 +16,15 @@ namespace TalleTro.ScannerApp.Services
     {
         private readonly AppDbContext? _supabaseContext;
         private readonly AppDbContext _localContext;
-        private readonly bool _useSupabase;
+        private bool _useSupabase;
 
         public ProductRepositoryService()
         {
             // Always initialize local database first
             _localContext = CreateLocalDbContext();
 
-            // Initialize local database (non-blocking)
-            _ = InitializeLocalDatabaseAsync();
+            // Initialize local database before the first query on its context
+            Task.Run(InitializeLocalDatabaseAsync).GetAwaiter().GetResult();
 
             // Check if Supabase is configured
             var configService = new DatabaseConfigService();
@@ -35,8 +35,8 @@ namespace TalleTro.ScannerApp.Services
                     _supabaseContext = new AppDbContext();
                     _useSupabase = true;
 
-                    // Initialize database (non-blocking)
-                    _ = InitializeSupabaseDatabaseAsync();
+                    // Initialize database before the first query on its context
+                    Task.Run(InitializeSupabaseDatabaseAsync).GetAwaiter().GetResult();
                 }
                 catch
                 {
@@ -165,6 +165,7 @@ namespace TalleTro.ScannerApp.Services
                 if (!await _supabaseContext.Database.CanConnectAsync(cts.Token))
                 {
                     LoggerService.Log("Cannot connect to Supabase. Will use local database only.");
+                    _useSupabase = false;
                     return;
                 }
                 await _supabaseContext.Database.EnsureCreatedAsync();
@@ -173,14 +174,17 @@ namespace TalleTro.ScannerApp.Services
             catch (System.Net.Sockets.SocketException ex)
             {
                 LoggerService.Log($"Network error connecting to Supabase: {ex.Message}. Using local database only.");
+                _useSupabase = false;
             }
             catch (TaskCanceledException)
             {
                 LoggerService.Log("Connection timeout to Supabase. Using local database only.");
+                _useSupabase = false;
             }
             catch (Exception ex)
             {
                 LoggerService.Log($"Failed to initialize Supabase database: {ex.Message}. Using local database only.");
+                _useSupabase = false;
             }
         }
 
@@ -339,6 +343,7 @@ namespace TalleTro.ScannerApp.Services
                     {
                         // Duplicate barcode - another user created the same product
                         LoggerService.Log($"Product {product.Barcode} was created by another user. Updating instead...");
+                        context.Entry(entity).State = EntityState.Detached;
 
                         // Fetch the existing record and update it
                         return await SaveToContextAsync(context, product, dbName);
@@ -390,6 +395,8 @@ namespace TalleTro.ScannerApp.Services
                     serverData.Price = product.Price;
 
                 serverData.IsFallback = product.IsFallback && serverData.IsFallback;
+                serverData.IsRestricted = product.IsRestricted;
+                serverData.RestrictionReason = product.RestrictionReason;
                 serverData.UpdatedAt = DateTime.UtcNow;
 
                 await context.SaveChangesAsync();
@@ -445,7 +452,7 @@ namespace TalleTro.ScannerApp.Services
                         results.Add(product);
 
                         // Sync to local database
-                        _ = SaveToContextAsync(_localContext, product, "local");
+                        await SaveToContextAsync(_localContext, product, "local");
                     }
                 }
                 catch (Exception ex)
@@ -454,7 +461,7 @@ namespace TalleTro.ScannerApp.Services
                 }
             }
 
-            return results.OrderByDescending(p => p.Barcode).ToList();
+            return results;
         }
 
         /// <summary>
@@ -640,7 +647,7 @@ namespace TalleTro.ScannerApp.Services
             if (supabaseProduct != null)
             {
                 // Sync to local database
-                _ = SaveToContextAsync(_localContext, supabaseProduct, "local");
+                await SaveToContextAsync(_localContext, supabaseProduct, "local");
                 return supabaseProduct;
             }
 
@@ -784,7 +791,7 @@ namespace TalleTro.ScannerApp.Services
                         results.Add(product);
 
                         // Sync to local
-                        _ = SaveToContextAsync(_localContext, product, "local");
+                        await SaveToContextAsync(_localContext, product, "local");
                     }
                 }
                 catch (Exception ex)
@@ -825,7 +832,8 @@ namespace TalleTro.ScannerApp.Services
                     return true;
                 }
 
-                // Limpiar la base de datos local
+                // Limpiar la base de datos local, en la misma transacción que la copia
+                using var transaction = await _localContext.Database.BeginTransactionAsync();
                 var localProducts = await _localContext.Products.ToListAsync();
                 _localContext.Products.RemoveRange(localProducts);
                 await _localContext.SaveChangesAsync();
@@ -856,6 +864,7 @@ namespace TalleTro.ScannerApp.Services
                 }
 
                 await _localContext.SaveChangesAsync();
+                await transaction.CommitAsync();
 
                 LoggerService.Success($"Sincronización completada: {syncedCount} productos copiados, {skippedCount} omitidos.");
                 return true;
@@ -863,6 +872,7 @@ namespace TalleTro.ScannerApp.Services
             catch (Exception ex)
             {
                 LoggerService.Error("Error al sincronizar base de datos local desde Supabase", ex);
+                _localContext.ChangeTracker.Clear();
                 return false;
             }
         }

@@ -7,7 +7,7 @@ public class DatabaseConfigServiceTests
 {
     private static readonly string AppSettings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
-    private static void WithConnectionString(string connectionString, Action check)
+    internal static void WithConnectionString(string connectionString, Action check)
     {
         var original = File.ReadAllText(AppSettings);
         try

@@ -1,4 +1,8 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
+using TalleTro.ScannerApp.Data;
 using TalleTro.ScannerApp.Models;
 using TalleTro.ScannerApp.Services;
 using static ScannerApp.Tests.TestSetup;
@@ -10,7 +14,7 @@ public class ProductRepositoryServiceTests
     [Fact]
     public async Task SavedProductIsInBothStoresUpdatedAndFoundByItsTwinCodes()
     {
-        var repository = await Started(new ProductRepositoryService());
+        var repository = new ProductRepositoryService();
         var code = NewCode();
 
         Assert.True(await repository.SaveProductAsync(new ProductItem { Barcode = code, Title = "Jabón", Price = 1.5m }));
@@ -28,7 +32,7 @@ public class ProductRepositoryServiceTests
     [Fact]
     public async Task SaveRefusesAProductWithoutBarcode()
     {
-        var repository = await Started(new ProductRepositoryService());
+        var repository = new ProductRepositoryService();
 
         Assert.False(await repository.SaveProductAsync(new ProductItem { Barcode = " ", Title = "Sin código" }));
     }
@@ -36,7 +40,7 @@ public class ProductRepositoryServiceTests
     [Fact]
     public async Task SearchListCountAndDelete()
     {
-        var repository = await Started(new ProductRepositoryService());
+        var repository = new ProductRepositoryService();
         var code = NewCode();
         var word = Unique("Avellanas");
 
@@ -55,12 +59,12 @@ public class ProductRepositoryServiceTests
     [Fact]
     public async Task SyncCopiesTheCloudStoreAndFlushEmptiesTheLocalOne()
     {
-        var repository = await Started(new ProductRepositoryService());
+        var repository = new ProductRepositoryService();
         var localOnly = NewCode();
         var cloudOnly = NewCode();
         AddToCloud(new ProductEntity { Barcode = cloudOnly, Title = "Solo en la nube" });
         await repository.SaveProductAsync(new ProductItem { Barcode = localOnly, Title = "Local" });
-        await new TalleTro.ScannerApp.Data.AppDbContext().Products.Where(p => p.Barcode == localOnly).ExecuteDeleteAsync();
+        await new AppDbContext().Products.Where(p => p.Barcode == localOnly).ExecuteDeleteAsync();
 
         Assert.True(await repository.SyncLocalFromCloudAsync());
 
@@ -71,5 +75,70 @@ public class ProductRepositoryServiceTests
 
         Assert.Empty(await repository.GetAllProductsByBarcodeFromLocalAsync(cloudOnly));
         Assert.NotNull(await repository.GetProductByBarcodeFromCloudAsync(cloudOnly));
+    }
+
+    [Fact]
+    public async Task ProductsReadFromTheCloudAreKeptInTheLocalStore()
+    {
+        var repository = new ProductRepositoryService();
+        var codes = new[] { NewCode(), NewCode(), NewCode() };
+        AddToCloud(codes.Select(code => new ProductEntity { Barcode = code, Title = "Nube" }).ToArray());
+
+        Assert.Equal(codes[0], (await repository.GetProductByBarcodeAsync(codes[0]))?.Barcode);
+        Assert.NotNull(await repository.GetProductByBarcodeFromLocalAsync(codes[0]));
+
+        Assert.Contains(await repository.GetAllProductsAsync(), p => p.Barcode == codes[2]);
+        foreach (var code in codes)
+        {
+            Assert.NotNull(await repository.GetProductByBarcodeFromLocalAsync(code));
+        }
+    }
+
+    [Fact]
+    public async Task ABarcodeInsertedMeanwhileByAnotherUserIsUpdatedInstead()
+    {
+        var repository = new ProductRepositoryService();
+        var code = "race-" + NewCode();
+        using var otherUser = new AppDbContext();
+        // A cloud store that holds one row a barcode, as a hand-made Supabase table may
+        otherUser.Database.ExecuteSqlRaw("CREATE UNIQUE INDEX IF NOT EXISTS \"IX_Products_Race\" ON \"Products\" (\"Barcode\") WHERE \"Barcode\" LIKE 'race-%'");
+        using (var transaction = otherUser.Database.BeginTransaction())
+        {
+            otherUser.Products.Add(new ProductEntity { Barcode = code, Title = "Del otro usuario" });
+            otherUser.SaveChanges();
+
+            var save = repository.SaveProductAsync(new ProductItem { Barcode = code, Title = "Mío" });
+            // The insert waits for the other user's row, then meets it
+            for (var i = 0; i < 100 && !otherUser.Database.SqlQueryRaw<bool>("SELECT EXISTS (SELECT FROM pg_locks WHERE NOT granted) AS \"Value\"").Single(); i++)
+            {
+                await Task.Delay(50);
+            }
+            transaction.Commit();
+            await save;
+        }
+
+        Assert.Equal("Mío", new AppDbContext().Products.Single(p => p.Barcode == code).Title);
+    }
+
+    [Fact]
+    public async Task ACloudThatDoesNotAnswerAtStartIsLeftAside()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            ProductRepositoryService? repository = null;
+            DatabaseConfigServiceTests.WithConnectionString(
+                $"Host=127.0.0.1;Port={((IPEndPoint)silent.LocalEndpoint).Port};Database=x;Username=x;Password=x;Timeout=2",
+                () => repository = new ProductRepositoryService());
+
+            var watch = Stopwatch.StartNew();
+            Assert.Null(await repository!.GetProductByBarcodeAsync(NewCode()));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1), $"{watch.Elapsed}");
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 }

@@ -13,10 +13,10 @@ public class SmartLookupServiceTests
     public async Task FoundInTheLocalStore()
     {
         var code = NewCode();
-        await (await Started(new ProductRepositoryService())).SaveProductAsync(new ProductItem { Barcode = code, Title = "Arroz", IsRestricted = true, RestrictionReason = "Solo mayores" });
+        await new ProductRepositoryService().SaveProductAsync(new ProductItem { Barcode = code, Title = "Arroz", IsRestricted = true, RestrictionReason = "Solo mayores" });
         await new AppDbContext().Products.Where(p => p.Barcode == code).ExecuteDeleteAsync();
 
-        var product = await (await Started(new SmartLookupService())).ResolveAsync(code);
+        var product = await new SmartLookupService().ResolveAsync(code);
 
         Assert.Equal(("Arroz", true, "Solo mayores"), (product?.Title, product?.IsRestricted, product?.RestrictionReason));
     }
@@ -27,7 +27,7 @@ public class SmartLookupServiceTests
         var code = NewCode();
         AddToCloud(new ProductEntity { Barcode = "0" + code, Title = "Frijoles", Brand = "Sierra" });
 
-        var product = await (await Started(new SmartLookupService())).ResolveAsync(code);
+        var product = await new SmartLookupService().ResolveAsync(code);
 
         Assert.Equal(("Frijoles", false), (product?.Title, product?.IsFallback));
         Assert.Equal("Frijoles", (await new ProductRepositoryService().GetProductByBarcodeFromLocalAsync(code))?.Title);
@@ -40,14 +40,14 @@ public class SmartLookupServiceTests
         AddToCloud(new ProductEntity { Barcode = code, Title = "Jugo", Variant = "250ml" },
                    new ProductEntity { Barcode = code, Title = "Jugo", Variant = "1L" });
 
-        Assert.Null(await (await Started(new SmartLookupService())).ResolveAsync(code));
-        Assert.Equal(2, (await (await Started(new ProductRepositoryService())).GetAllProductsByBarcodeFromCloudAsync(code)).Count);
+        Assert.Null(await new SmartLookupService().ResolveAsync(code));
+        Assert.Equal(2, (await new ProductRepositoryService().GetAllProductsByBarcodeFromCloudAsync(code)).Count);
     }
 
     [Fact]
     public async Task FoundByUpcItemDbIsSavedLocally()
     {
-        var lookup = await Started(new SmartLookupService());
+        var lookup = new SmartLookupService();
 
         var product = await lookup.ResolveAsync("012345678905");
 
@@ -59,7 +59,7 @@ public class SmartLookupServiceTests
     [Fact]
     public async Task FoundByOpenBeautyFactsWhenUpcItemDbHasNothing()
     {
-        var product = await (await Started(new SmartLookupService())).ResolveAsync("3600523456789");
+        var product = await new SmartLookupService().ResolveAsync("3600523456789");
 
         Assert.Equal(("Champu Suave Almendras", "Nativa", false), (product?.Title, product?.Brand, product?.IsFallback));
     }
@@ -69,16 +69,16 @@ public class SmartLookupServiceTests
     {
         var code = NewCode();
 
-        var product = await (await Started(new SmartLookupService())).ResolveAsync(code, " Galletas sueltas ");
+        var product = await new SmartLookupService().ResolveAsync(code, " Galletas sueltas ");
 
         Assert.Equal((true, "Galletas sueltas", "OCR Description"), (product?.IsFallback, product?.Title, product?.Category));
-        Assert.Null(await (await Started(new ProductRepositoryService())).GetProductByBarcodeAsync(code));
+        Assert.Null(await new ProductRepositoryService().GetProductByBarcodeAsync(code));
     }
 
     [Fact]
     public async Task SearchByDescriptionThroughUpcItemDbThenOpenFoodFactsElseFallback()
     {
-        var lookup = await Started(new SmartLookupService());
+        var lookup = new SmartLookupService();
 
         var upc = await lookup.ResolveByTextAsync("refresco cola");
         var food = await lookup.ResolveByTextAsync("Galletas de Avena 500");

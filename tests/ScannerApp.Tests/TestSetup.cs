@@ -24,13 +24,6 @@ internal static class TestSetup
 
     public static string Unique(string prefix) => $"{prefix}-{Random.Next(100000, 999999)}";
 
-    // The services start their stores in the background; let that finish before a test uses them
-    public static async Task<T> Started<T>(T service)
-    {
-        await Task.Delay(500);
-        return service;
-    }
-
     public static void AddToCloud(params ProductEntity[] products)
     {
         using var context = new AppDbContext();
