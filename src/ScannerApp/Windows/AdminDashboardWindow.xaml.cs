@@ -84,6 +84,7 @@ namespace TalleTro.ScannerApp.Windows
             catch (Exception ex)
             {
                 LoggerService.Error("Error loading users: " + ex.Message, ex);
+                MessageBox.Show("Error al cargar usuarios: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -61,7 +61,7 @@ public class DatabaseConfigService
         try
         {
             var json = File.ReadAllText(appSettingsPath);
-            var document = JsonDocument.Parse(json);
+            using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             
             if (root.TryGetProperty("ConnectionStrings", out var connectionStrings))

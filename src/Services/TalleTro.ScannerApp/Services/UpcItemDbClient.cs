@@ -21,7 +21,7 @@ namespace TalleTro.ScannerApp.Services
         {
             try
             {
-                return await _httpClient.GetFromJsonAsync<LookupResult>($"lookup?upc={barcode}");
+                return await _httpClient.GetFromJsonAsync<LookupResult>($"lookup?upc={Uri.EscapeDataString(barcode)}");
             }
             catch
             {
