@@ -33,9 +33,8 @@ namespace TalleTro.ScannerApp.Services
                 try
                 {
                     _supabaseContext = new AppDbContext();
-                    _useSupabase = true;
 
-                    // Initialize database before the first query on its context
+                    // Initialize database before the first query on its context; the cloud is used once it has started
                     Task.Run(InitializeSupabaseDatabaseAsync).GetAwaiter().GetResult();
                 }
                 catch
@@ -165,26 +164,23 @@ namespace TalleTro.ScannerApp.Services
                 if (!await _supabaseContext.Database.CanConnectAsync(cts.Token))
                 {
                     LoggerService.Log("Cannot connect to Supabase. Will use local database only.");
-                    _useSupabase = false;
                     return;
                 }
                 await _supabaseContext.Database.EnsureCreatedAsync();
+                _useSupabase = true;
                 LoggerService.Log("Supabase database initialized successfully");
             }
             catch (System.Net.Sockets.SocketException ex)
             {
                 LoggerService.Log($"Network error connecting to Supabase: {ex.Message}. Using local database only.");
-                _useSupabase = false;
             }
             catch (TaskCanceledException)
             {
                 LoggerService.Log("Connection timeout to Supabase. Using local database only.");
-                _useSupabase = false;
             }
             catch (Exception ex)
             {
                 LoggerService.Log($"Failed to initialize Supabase database: {ex.Message}. Using local database only.");
-                _useSupabase = false;
             }
         }
 
