@@ -5,7 +5,12 @@ cd "$(dirname "$0")/.."
 
 # PostgreSQL (Debian's cluster): started when down, password set, a fresh test database
 pg_version=$(ls /usr/lib/postgresql | sort -n | tail -1)
-pg_ctlcluster "$pg_version" main status >/dev/null 2>&1 || pg_ctlcluster "$pg_version" main start
+# (started when it does not answer; a server killed with an earlier session can leave lock files naming
+# a PID that still exists as a zombie, so they are cleared first when no live server process is left)
+if ! pg_isready -q; then
+    pgrep -x postgres -r R,S,D >/dev/null || rm -f "/var/lib/postgresql/$pg_version/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.*
+    pg_ctlcluster "$pg_version" main start
+fi
 as_postgres() { (cd / && su postgres -c "psql -q -v ON_ERROR_STOP=1 -c \"$1\""); }
 as_postgres "ALTER USER postgres PASSWORD 'postgres'"
 as_postgres "DROP DATABASE IF EXISTS scannerapp_test WITH (FORCE)"
