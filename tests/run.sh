@@ -3,10 +3,10 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-# PostgreSQL (Debian's cluster): started when down, password set, a fresh test database
+# PostgreSQL (Debian's cluster): started when it does not answer, password set, a fresh test database
 pg_version=$(ls /usr/lib/postgresql | sort -n | tail -1)
-# (started when it does not answer; a server killed with an earlier session can leave lock files naming
-# a PID that still exists as a zombie, so they are cleared first when no live server process is left)
+# A server killed with an earlier session can leave lock files naming a PID that still exists as a zombie:
+# they are cleared first when no live server process is left
 if ! pg_isready -q; then
     pgrep -x postgres -r R,S,D >/dev/null || rm -f "/var/lib/postgresql/$pg_version/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.*
     pg_ctlcluster "$pg_version" main start
