@@ -42,7 +42,7 @@ namespace TalleTro.ScannerApp.Data
             var builder = new NpgsqlConnectionStringBuilder
             {
                 Host = uri.Host,
-                Port = uri.Port > 0 ? uri.Port : 5432,
+                Port = uri.Port > 0 ? uri.Port : NpgsqlConnection.DefaultPort,
                 Database = uri.AbsolutePath.Trim('/'),
                 Username = Uri.UnescapeDataString(userInfo[0]),
                 Password = userInfo.Length > 1 ? Uri.UnescapeDataString(userInfo[1]) : null

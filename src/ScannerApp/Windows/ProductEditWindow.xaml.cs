@@ -144,11 +144,4 @@ namespace TalleTro.ScannerApp.Windows
             RestrictionReasonTextBox.Visibility = isRestricted ? Visibility.Visible : Visibility.Collapsed;
         }
     }
-
-    public class CategoryData
-    {
-        [System.Text.Json.Serialization.JsonPropertyName("categories")]
-        public List<string>? Categories { get; set; }
-    }
-
 }
